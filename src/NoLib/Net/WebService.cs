@@ -33,9 +33,11 @@ namespace NoLib.Net {
 			}
 		
 			public string GetResponse() {
-				var stream = Request.GetResponse().GetResponseStream();
-				var sr = new StreamReader(stream);
-				return sr.ReadToEnd();
+				using(var response = Request.GetResponse()) {
+					var stream = response.GetResponseStream();
+					var sr = new StreamReader(stream);
+					return sr.ReadToEnd();
+				}
 			}
 		}
 
@@ -87,9 +89,11 @@ namespace NoLib.Net {
 				stream.Write(post.Data, 0, post.Data.Length);
 				stream.Close();
 			}
-			var output = request.GetResponse().GetResponseStream();
-			var sr = new StreamReader(output);
-			return sr.ReadToEnd();
+			using(var response = request.GetResponse()) {
+				var output = response.GetResponseStream();
+				var sr = new StreamReader(output);
+				return sr.ReadToEnd();
+			}
 		}
 		
 		/// <summary>
