@@ -1,3 +1,5 @@
+using System;
+using System.Globalization;
 using System.Text;
 using System.Collections.Generic;
 
@@ -6,6 +8,16 @@ using System.Net.Json;
 namespace NoVDI {
 	public class JSON {
 		private static JsonTextParser Parser = new JsonTextParser();
+		
+		/// <summary>
+		/// Returns the top-level fields of a broker reply, name to value as a string.
+		/// </summary>
+		public static Dictionary<string, string> AsDict(string json) {
+			var dict = new Dictionary<string, string>();
+			foreach(var field in Parser.Parse(json))
+				dict[field.Key] = Convert.ToString(field.Value, CultureInfo.InvariantCulture);
+			return dict;
+		}
 		
 		public static string connectMsg(string cnid) {
 			// The id is escaped so that quotes or control characters cannot break the JSON string.
