@@ -92,8 +92,10 @@ namespace NoVDI {
 				var cancel = new Button { Text = "Cancel", DialogResult = DialogResult.Cancel, Dock = DockStyle.Bottom };
 				using(var dialog = new Form { Text = "Select a desktop", AcceptButton = ok, CancelButton = cancel }) {
 					dialog.Controls.AddRange(new Control[] { list, ok, cancel });
-					if(dialog.ShowDialog(this) != DialogResult.OK)
+					if(dialog.ShowDialog(this) != DialogResult.OK) {
+						credentials.Enabled = credentialsWanted;
 						return null;
+					}
 					return ((KeyValuePair<string, string>) list.SelectedItem).Key;
 				}
 			}));
