@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.Diagnostics;
 using System.Net;
 using Xunit;
 
@@ -9,11 +10,16 @@ namespace NoVDI.Tests {
 		const string Choose = "{\"status\": \"SelectDesktop\", \"linux\": \"Debian\", \"win7\": \"Windows 7\"}";
 		const string Ready = "{\"status\": \"OK\", \"protocol\": \"spice\", \"server\": \"spice.lab\", \"port\": 5900}";
 		readonly List<string> calls = new List<string>();
+		readonly List<int> depths = new List<int>();
 		string choice;
 
 		public void Debug(string msg, string subject = null) { }
 		public void HandleException(Exception xn) { calls.Add("exception " + xn.Message); }
-		public void Signal(Event signal, object info = null) { calls.Add(signal + " " + info); }
+		public void Signal(Event signal, object info = null) {
+			calls.Add(signal + " " + info);
+			if(signal == Event.AUTHENTICATING_USER)
+				depths.Add(new StackTrace().FrameCount);
+		}
 		public void Connect(Dictionary<string, string> pms) { calls.Add("connect " + pms["server"] + ":" + pms["port"]); }
 		public string SelectDesktop(Dictionary<string, string> pms) {
 			calls.Add("select " + string.Join(" ", pms));
@@ -50,6 +56,7 @@ namespace NoVDI.Tests {
 				LogIn(broker).ValidateUser();
 				Assert.Contains("DESKTOP_PENDING ", calls);
 				Assert.Equal(broker.Requests[1], broker.Requests[2]);
+				Assert.Equal(depths[0], depths[1]);
 				Assert.Equal("connect spice.lab:5900", calls[calls.Count - 1]);
 			}
 		}

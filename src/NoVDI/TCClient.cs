@@ -40,6 +40,7 @@ namespace NoVDI {
 	public class TCClient {
 		public readonly string ID;
 		protected State CurrentState;
+		protected bool Polling;
 		
 		protected Dictionary<string, string> Credentials;
 		protected readonly TCService Service;
@@ -135,11 +136,10 @@ namespace NoVDI {
 					break;
 				case "Pending":
 					UI.Signal(Event.DESKTOP_PENDING);
-					// Polls every 5 seconds by sleeping on the calling thread and then
-					// re-requesting. Each poll also adds to the stack, because the requests are
-					// nested.
+					// Polls every 5 seconds by sleeping on the calling thread; ValidateUser then
+					// asks again, so the requests do not nest.
 					Thread.Sleep(5000);
-					ValidateUser();
+					Polling = true;
 					break;
 				case "SelectDesktop":
 					var desktop = UI.SelectDesktop(msg.Attributes);
@@ -172,8 +172,11 @@ namespace NoVDI {
 		}
 		
 		public void ValidateUser() {
-			UI.Signal(Event.AUTHENTICATING_USER);
-			Service.reqMachineID(Credentials, OnMsgSent, OnMsgReceived);
+			do {
+				Polling = false;
+				UI.Signal(Event.AUTHENTICATING_USER);
+				Service.reqMachineID(Credentials, OnMsgSent, OnMsgReceived);
+			} while(Polling);
 		}
 
 		protected enum State { INIT, READY };

@@ -98,7 +98,8 @@ namespace NoLib.Net {
 		
 		/// <summary>
 		/// Blocks the calling thread until the body is written and the response has arrived, then
-		/// runs onReq and onResp on that thread. Because onResp may call Request again, nested
+		/// runs onReq and onResp on that thread; throws a WebException when no response arrives
+		/// within the timeout. Because onResp may call Request again, nested
 		/// calls build up on the same stack. When post is non-null, onReq must also be non-null.
 		/// </summary>
 		public void Request(string resource, RequestPost post, 
@@ -116,20 +117,25 @@ namespace NoLib.Net {
 				// The single event is shared by both phases. It must be reset after the write
 				// phase, or the WaitOne for the response would return at once.
 				state.AsyncDone.WaitOne();
+				stream.EndWrite(RequestResult);
 				// RequestResult and ResponseResult are instance fields, so two Request calls
 				// running at the same time on one WebService would overwrite each other's results.
 				onReq(RequestResult);
 				state.AsyncDone.Reset();
-				req.GetRequestStream().Close();
+				stream.Close();
 			}
 			req.BeginGetResponse(new AsyncCallback(ResponseCallback), state);
-			state.AsyncDone.WaitOne();
+			// The request's own Timeout does not apply to BeginGetResponse.
+			if(!state.AsyncDone.WaitOne(Timeout)) {
+				req.Abort();
+				throw new WebException("The operation has timed out", WebExceptionStatus.Timeout);
+			}
 			onResp(ResponseResult);
 		}
 
 		/// <summary>
 		/// The completion callback only records the result and wakes the waiting caller. The write
-		/// and the response are never ended here; that is left to the callbacks.
+		/// is ended by Request, and the response is read by onResp.
 		/// </summary>
 		protected void RequestCallback(IAsyncResult result) {
 			if(result.IsCompleted) {
