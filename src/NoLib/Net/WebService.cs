@@ -51,7 +51,7 @@ namespace NoLib.Net {
 		static WebService() {
 			// Turning off Expect: 100-continue makes each POST send its headers and body together
 			// instead of waiting for an interim reply from the broker.
-			System.Net.ServicePointManager.Expect100Continue = false;
+			ServicePointManager.Expect100Continue = false;
 			// This handler is process-wide, so it affects every HTTPS request in the application;
 			// it accepts a certificate only when there are no policy errors at all.
 			ServicePointManager.ServerCertificateValidationCallback = 
@@ -140,7 +140,7 @@ namespace NoLib.Net {
 		protected void RequestCallback(IAsyncResult result) {
 			if(result.IsCompleted) {
 				RequestResult = result;
-				var state = (result.AsyncState as RequestState);
+				var state = result.AsyncState as RequestState;
 				state.AsyncDone.Set();
 			}
 			else {
@@ -151,7 +151,7 @@ namespace NoLib.Net {
 		protected void ResponseCallback(IAsyncResult result) {
 			if(result.IsCompleted) {
 				ResponseResult = result;
-				var state = (result.AsyncState as RequestState);
+				var state = result.AsyncState as RequestState;
 				state.AsyncDone.Set();
 			}
 			else {
