@@ -97,8 +97,7 @@ namespace NoVDI {
 					// Any auth_mode other than "none" waits for the UI to call SetCredentials and
 					// then ValidateUser. A missing auth_mode throws and is passed to
 					// HandleException.
-					var mode = msg.Attributes["auth_mode"];
-					switch(mode) {
+					switch(msg.Attributes["auth_mode"]) {
 						case "none":
 							UI.Signal(Event.AUTH_NOT_NEEDED);
 							CurrentState = State.READY;

@@ -21,16 +21,14 @@ namespace NoVDI {
 		
 		public void reqConnectProps(string id,
 		                            AsyncCallback onReq, AsyncCallback onResp) {
-			var path = Path.ConnectProps;
 			string json = JSON.connectMsg(id);
-			Service.Request(path, mkPOST(json), onReq, onResp);
+			Service.Request(Path.ConnectProps, mkPOST(json), onReq, onResp);
 		}
 		
 		public void reqMachineID(Dictionary<string, string> parms,
 		                         AsyncCallback onReq, AsyncCallback onResp) {
-			var path = Path.MachineID;
 			var json = JSON.machineIdMsg(parms);
-			Service.Request(path, mkPOST(json), onReq, onResp);
+			Service.Request(Path.MachineID, mkPOST(json), onReq, onResp);
 		}
 
 		protected static class Path {
